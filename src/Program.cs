@@ -226,9 +226,11 @@ namespace uninstall
 
         private static void deleteTask()
         {
-            // GetFileSystemInfos throws if this pinned-items folder does not exist. Nothing here
-            // catches that, so Main would stop before the files and registry keys are removed.
             string sTaskBar = System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Microsoft\\Internet Explorer\\Quick Launch\\User Pinned\\TaskBar";//任务栏
+            if (!System.IO.Directory.Exists(sTaskBar))
+            {
+                return;
+            }
             DirectoryInfo dir = new DirectoryInfo(sTaskBar);
             FileSystemInfo[] fileinfo = dir.GetFileSystemInfos();  //返回目录中所有文件和子目录
             foreach (FileSystemInfo i in fileinfo)
