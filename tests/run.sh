@@ -3,7 +3,7 @@
 # it, from a copy in an install folder, against a scratch HOME and registry store: one case a job.
 set -u
 root=$(cd "$(dirname "$0")/.." && pwd)
-dotnet build -nologo -v q -o "$root/bin" "$root/ZaltemexUninstall.csproj" >/dev/null &&
+dotnet build -nologo -v q -o "$root/bin" "$root/ZaltemexUninstall.csproj" &&
     gcc -shared -fPIC -o "$root/bin/libshell32.so" "$root/stubs/shell32.c" || { echo "0 passed, 1 failed"; exit 1; }
 scratch=$(mktemp -d)
 trap 'rm -rf "$scratch" /Zaltemex' EXIT
