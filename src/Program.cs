@@ -260,8 +260,10 @@ namespace uninstall
                 RegistryKey zaltemexKey = software.OpenSubKey(subkey, true);
                 if (zaltemexKey != null)
                 {
+                    zaltemexKey.Close();
                     software.DeleteSubKeyTree(subkey);
                 }
+                software.Close();
             }
         }
 
@@ -282,8 +284,11 @@ namespace uninstall
                         // A missing InstallPath value yields an empty string, which callers treat
                         // the same as a missing key.
                         installPath = mySetupKey.GetValue("InstallPath") != null ? mySetupKey.GetValue("InstallPath").ToString() : string.Empty;
+                        mySetupKey.Close();
                     }
+                    myKey.Close();
                 }
+                software.Close();
             }
             return installPath;
         }
