@@ -86,7 +86,7 @@ namespace uninstall
                 // Only top-level files are skipped, so the install folder itself stays behind with
                 // the uninstaller in it. Each failing entry is logged and skipped rather than
                 // stopping the loop.
-                delectDir(AppPath);
+                deleteDir(AppPath);
             }
             // Registry keys are removed only after the files, because the install path was read
             // from them at the start. Both the 32-bit and native views are cleared, since either
@@ -120,7 +120,7 @@ namespace uninstall
             }
         }
 
-        private static void delectDir(string srcPath)
+        private static void deleteDir(string srcPath)
         {
             DirectoryInfo dir = new DirectoryInfo(srcPath);
             FileSystemInfo[] fileinfo = dir.GetFileSystemInfos();  //返回目录中所有文件和子目录
