@@ -9,7 +9,7 @@ namespace uninstall
 {
     class Program
     {
-        private static String ApplicationData = System.Environment.CurrentDirectory;
+        private static String CurrentDirectory = System.Environment.CurrentDirectory;
         [DllImport("shell32.dll", EntryPoint = "ShellExecute")]
         
         public static extern IntPtr ShellExecute(
